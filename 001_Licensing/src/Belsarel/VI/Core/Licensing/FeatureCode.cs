@@ -1,0 +1,8 @@
+namespace Belsarel.VI.Core.Licensing
+{
+    public enum FeatureCode
+    {
+        AiF,
+        FS,
+    }
+}

@@ -1,0 +1,8 @@
+namespace Belsarel.VI.Core.Licensing.Legacy
+{
+	public enum LicenseType
+	{
+		Modeling,
+		Runtime
+	}
+}

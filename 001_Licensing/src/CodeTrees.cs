@@ -1,0 +1,6 @@
+internal sealed class CodeTrees
+{
+    internal HuffmanNode LiteralTree;
+
+    internal HuffmanNode DistanceTree;
+}

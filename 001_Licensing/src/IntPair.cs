@@ -1,0 +1,5 @@
+struct IntPair {
+	public int FirstValue;
+
+	public int SecondValue;
+}

@@ -1,0 +1,110 @@
+namespace Belsarel.VI.App.Common.CliComponents.Utils
+{
+    using System.Diagnostics.CodeAnalysis;
+
+    public static class CliUtils
+    {
+        public static void ClearLine()
+        {
+            Console.SetCursorPosition(0, Console.CursorTop - 1);
+            Console.Write(new string(' ', Console.BufferWidth));
+            Console.SetCursorPosition(0, Console.CursorTop);
+        }
+
+        public static void ClearInvalidInput() => Console.Write("\b \b");
+
+        public static int GetIntInput(int? lowerLimit = null, int? upperLimit = null)
+        {
+            int? result = null;
+
+            while (result == null)
+            {
+                if (Int32.TryParse(Console.ReadLine(), out var num))
+                {
+                    if (upperLimit != null && num > upperLimit)
+                    {
+                        CliUtils.ClearLine();
+                        continue;
+                    }
+                    else if (lowerLimit != null && num < lowerLimit)
+                    {
+                        CliUtils.ClearLine();
+                        continue;
+                    }
+                    else result = num;
+                }
+                else CliUtils.ClearLine();
+            }
+
+            return result.Value;
+        }
+
+        public static string GetValidDirectory()
+        {
+            string result = string.Empty;
+
+            while (string.IsNullOrEmpty(result))
+            {
+                string dirInput = Console.ReadLine() ?? string.Empty;
+                dirInput = dirInput?.Replace("\"", "");
+
+                if (string.IsNullOrEmpty(dirInput))
+                {
+                    CliUtils.ClearLine();
+                    continue;
+                }
+
+                if (Directory.Exists(dirInput)) result = dirInput;
+                else CliUtils.ClearLine();
+            }
+
+            return result;
+        }
+
+        public static bool IsValidFilePath([NotNullWhen(true)] out string? value)
+        {
+            string input = Console.ReadLine() ?? string.Empty;
+            value = null;
+
+            if (string.IsNullOrEmpty(input))
+            {
+                return false;
+            }
+
+            try
+            {
+                input = Path.GetFullPath(input);
+            }
+            catch
+            {
+                return false;
+            }
+
+            value = input;
+
+            return true;
+        }
+
+        public static string GetValidFileOfType(string ext = ".json")
+        {
+            string result = string.Empty;
+
+            while (string.IsNullOrEmpty(result))
+            {
+                string dirInput = Console.ReadLine() ?? string.Empty;
+                dirInput = dirInput?.Replace("\"", "");
+
+                if (string.IsNullOrEmpty(dirInput))
+                {
+                    CliUtils.ClearLine();
+                    continue;
+                }
+
+                if (File.Exists(dirInput) && Path.GetExtension(dirInput) == ext) result = dirInput;
+                else CliUtils.ClearLine();
+            }
+
+            return result;
+        }
+    }
+}
