@@ -1,5 +1,5 @@
 /// <summary>A pair of integer values.</summary>
-internal struct IntPair
+internal partial struct IntPair
 {
     public int First;
 

@@ -1,4 +1,4 @@
-struct IntPair {
+partial struct IntPair {
 	public int FirstValue;
 
 	public int SecondValue;

@@ -2,7 +2,7 @@ using System.IO;
 using System.Security.Cryptography;
 
 /// <summary>Decrypts and optionally decompresses a protected payload stream.</summary>
-internal class StreamDecryptor
+internal partial class StreamDecryptor
 {
     public static MemoryStream DecryptPayload(Stream p)
     {

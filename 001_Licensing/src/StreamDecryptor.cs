@@ -1,7 +1,7 @@
 using System.IO;
 using System.Security.Cryptography;
 
-class StreamDecryptor {
+partial class StreamDecryptor {
 	public static MemoryStream DecryptStream (Stream input) {
 		BinaryReader reader = new BinaryReader (input);
 
@@ -51,12 +51,12 @@ class StreamDecryptor {
 		if (encrypted) {
 			using (CryptoStream crypto = new CryptoStream (input, aes.CreateDecryptor (), CryptoStreamMode.Read)) {
 				if (compressed)
-					Helpers.dj (crypto, output);
+					InflateStreams.CopyTo (crypto, output);
 				else
 					CopyStream (crypto, output);
 			}
 		} else if (compressed)
-			Helpers.dj (input, output);
+			InflateStreams.CopyTo (input, output);
 		else
 			CopyStream (input, output);
 

@@ -181,6 +181,12 @@ namespace Belsarel.VI.Core.Licensing
         public string Note { get; set; }
 
         /// <summary>
+        /// プロセスID
+        /// </summary>
+        [DisplayName("プロセスID")]
+        public int ProcessID { get; set; }
+
+        /// <summary>
         /// コンストラクタ
         /// </summary>
         public License()

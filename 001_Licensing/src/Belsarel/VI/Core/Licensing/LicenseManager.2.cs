@@ -158,7 +158,7 @@ namespace Belsarel.VI.Core.Licensing
                     currentLicense.To = oldLic.ExpirationDate;
                     currentLicense.Identity = oldLic.DeviceId;
                     currentLicense.Status = Statuses.Activated;
-                    currentLicense.SKU = modelingLicense ? Skus.Modeler : Skus.Runtime;
+                    currentLicense.SKU = modelingLicense ? Skus.BelsarelTeWin : Skus.BelsarelRnWin;
                 }
                 catch (Exception ex)
                 {
@@ -243,7 +243,7 @@ namespace Belsarel.VI.Core.Licensing
 
             if (currentLicense.Code != Guid.Empty)
             {
-                if (currentLicense.Status == Statuses.Activated || currentLicense.Status == Statuses.Offline)
+                if (currentLicense.Status == Statuses.Activated || currentLicense.Status == Statuses.Deactivated)
                 {
                     if (currentLicense.Identity != id)
                     {

@@ -1,8 +1,12 @@
 namespace Belsarel.VI.Core.Licensing.Legacy
 {
-	public enum LicenseType
-	{
-		Modeling,
-		Runtime
-	}
+    /// <summary>Licensing Legacy Modeling Types</summary>
+    public enum LicenseType
+    {
+        /// <summary>Product type is modeling ready.</summary>
+        Modeling,
+
+        /// <summary>Product type is not modeling ready, it's kind of a limited runtime version.</summary>
+        Runtime
+    }
 }

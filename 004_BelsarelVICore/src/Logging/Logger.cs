@@ -1,0 +1,20 @@
+using System;
+
+namespace Belsarel.VI.Core.Logging
+{
+    public class Logger
+    {
+        /// <summary>
+        /// Writes the message, and the exception's message when there is one, to standard error.
+        /// </summary>
+        public void Error(string message, Exception exception = null, bool includeStackTrace = true)
+        {
+            Console.Error.WriteLine(message);
+
+            if (exception != null)
+            {
+                Console.Error.WriteLine(includeStackTrace ? exception.ToString() : exception.Message);
+            }
+        }
+    }
+}
