@@ -4,7 +4,7 @@ namespace Belsarel.VI.Core.Licensing
 {
     public static class LicenseEndpoint
     {
-        private static readonly string baseUri = global::StringResources.GetString(26357);
+        private static readonly string baseUri = System.Environment.GetEnvironmentVariable("BELSAREL_LICENSE_SERVER") ?? global::StringResources.GetString(26357);
         public static readonly string OnlineActivate = baseUri + global::StringResources.GetString(26305);
         public static readonly string RequestCreate = baseUri + global::StringResources.GetString(26141);
         public static readonly string OnlineDeactivate = baseUri + global::StringResources.GetString(26127);

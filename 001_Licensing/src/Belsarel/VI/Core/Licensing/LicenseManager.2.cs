@@ -406,6 +406,7 @@ namespace Belsarel.VI.Core.Licensing
         {
             try
             {
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                 var responses = Convert.FromBase64String(Regex.Replace(Regex.Replace(Regex.Replace(responseString, "-", "+", RegexOptions.IgnoreCase), "_", "/", RegexOptions.IgnoreCase), "@", "=", RegexOptions.IgnoreCase));
                 var bytes = responses.Select(b => (byte)(b ^ 0x2a)).ToArray();
 
