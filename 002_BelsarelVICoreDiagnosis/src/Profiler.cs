@@ -124,7 +124,7 @@ namespace Belsarel.VI.Core.Diagnosis
 
             var list = dict.Select(x => new Tuple<string, double>(x.Key, x.Value.Average())).ToList().OrderByDescending(x => x.Item2)
                 .ToList();
-            sw.Write("ID,TimeMs");
+            sw.Write("ID,TimeMs,");
             foreach (var item in list)
             {
                 sw.Write(item.Item1 + ",");

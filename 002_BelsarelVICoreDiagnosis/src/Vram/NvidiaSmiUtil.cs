@@ -39,7 +39,7 @@ namespace Belsarel.VI.Core.Diagnosis.Vram
                     string line;
                     while ((line = process.StandardOutput.ReadLine()) != null)
                     {
-                        var values = line.Trim().Split(',');
+                        var values = line.Trim().Split(',').Select(value => value.Trim()).ToArray();
                         var information = new GpuInformation()
                         {
                             Index = int.Parse(values[0]),
