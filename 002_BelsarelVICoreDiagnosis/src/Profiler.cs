@@ -111,7 +111,7 @@ namespace Belsarel.VI.Core.Diagnosis
             var dict = new Dictionary<string, List<double>>();
             foreach (var d in values)
             {
-                var str = d.Key.Split(Separator).First();
+                var str = GetName(d.Key);
                 if (dict.ContainsKey(str))
                 {
                     dict[str].Add(d.Value);
@@ -132,16 +132,23 @@ namespace Belsarel.VI.Core.Diagnosis
             sw.WriteLine();
 
             var first = values.First();
-            sw.Write(first.Key.Split(Separator).First() + "," + first.Value.ToString() + ",");
+            sw.Write(GetName(first.Key) + "," + first.Value.ToString(CultureInfo.InvariantCulture) + ",");
             foreach (var item in list)
             {
-                sw.Write(item.Item2.ToString() + ",");
+                sw.Write(item.Item2.ToString(CultureInfo.InvariantCulture) + ",");
             }
             sw.WriteLine();
             foreach (var item in values.Skip(1))
             {
-                sw.WriteLine(item.Key.Split(Separator).First() + "," + item.Value.ToString());
+                sw.WriteLine(GetName(item.Key) + "," + item.Value.ToString(CultureInfo.InvariantCulture));
             }
+        }
+
+        //GenerateID的id：最后一个分隔符之前是名称。
+        private static string GetName(string id)
+        {
+            var index = id.LastIndexOf(Separator);
+            return index < 0 ? id : id.Substring(0, index);
         }
 
         public static async Task DumpAsync(string directory)

@@ -32,6 +32,7 @@ namespace Belsarel.VI.Core.Diagnosis.Vram
                 lock (this)
                 {
                     var counters = GetProcessCounters(pid);
+                    Dispose();
                     dedicated = counters.Where(x => x.CounterName == DedicatedCounter).ToArray();
                     shared = counters.Where(x => x.CounterName == SharedCounter).ToArray();
                     total = counters.Where(x => x.CounterName == TotalCounter).ToArray();

@@ -29,7 +29,7 @@ namespace Belsarel.VI.Core.Diagnosis.Vram
                     UseShellExecute = false,
                     CreateNoWindow = true
                 };
-                var process = new Process();
+                using var process = new Process();
                 process.StartInfo = processInfo;
 
                 if (process.Start())
@@ -76,7 +76,7 @@ namespace Belsarel.VI.Core.Diagnosis.Vram
                     CreateNoWindow = true
                 };
 
-                var process = new Process();
+                using var process = new Process();
                 process.StartInfo = processInfo;
                 if (process.Start())
                 {
