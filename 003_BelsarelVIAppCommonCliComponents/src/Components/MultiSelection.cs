@@ -38,6 +38,7 @@ namespace Belsarel.VI.App.Common.CliComponents.Components
             selectedChar = selectedCharacter;
             unselectedChar = unselectedCharacter;
             highlightedChar = highlightedCharacter;
+            selectAllIndent = string.Empty;
 
             if (selectAllIndent.Length == 0)
             {

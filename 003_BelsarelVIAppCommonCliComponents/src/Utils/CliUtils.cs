@@ -19,7 +19,7 @@ namespace Belsarel.VI.App.Common.CliComponents.Utils
 
             while (result == null)
             {
-                if (Int32.TryParse(Console.ReadLine(), out var num))
+                if (Int32.TryParse(Console.ReadLine() ?? throw new EndOfStreamException(), out var num))
                 {
                     if (upperLimit != null && num > upperLimit)
                     {
@@ -45,7 +45,7 @@ namespace Belsarel.VI.App.Common.CliComponents.Utils
 
             while (string.IsNullOrEmpty(result))
             {
-                string dirInput = Console.ReadLine() ?? string.Empty;
+                string dirInput = Console.ReadLine() ?? throw new EndOfStreamException();
                 dirInput = dirInput?.Replace("\"", "");
 
                 if (string.IsNullOrEmpty(dirInput))
@@ -91,7 +91,7 @@ namespace Belsarel.VI.App.Common.CliComponents.Utils
 
             while (string.IsNullOrEmpty(result))
             {
-                string dirInput = Console.ReadLine() ?? string.Empty;
+                string dirInput = Console.ReadLine() ?? throw new EndOfStreamException();
                 dirInput = dirInput?.Replace("\"", "");
 
                 if (string.IsNullOrEmpty(dirInput))
@@ -100,7 +100,7 @@ namespace Belsarel.VI.App.Common.CliComponents.Utils
                     continue;
                 }
 
-                if (File.Exists(dirInput) && Path.GetExtension(dirInput) == ext) result = dirInput;
+                if (File.Exists(dirInput) && string.Equals(Path.GetExtension(dirInput), ext, StringComparison.OrdinalIgnoreCase)) result = dirInput;
                 else CliUtils.ClearLine();
             }
 
