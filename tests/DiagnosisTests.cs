@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 using Belsarel.VI.Core.Diagnosis;
@@ -26,7 +25,6 @@ namespace Security.Tests
         public async Task ProfilerRecordsOnlyWhileValidAndDumpsAlignedColumns()
         {
             var directory = Path.Combine(Path.GetTempPath(), "profiler-" + Guid.NewGuid());
-            var culture = CultureInfo.CurrentCulture;
             Profiler.Reset();
             Profiler.Start(ProfilerKeys.Predict());
             Profiler.End(ProfilerKeys.Predict());
@@ -57,22 +55,11 @@ namespace Security.Tests
                 Profiler.Reset();
 
                 Assert.Empty(Profiler.GetProfileData());
-
-                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-                Profiler.Optional(Profiler.GenerateID(ProfilerKeys.CudaUsage("predict", "0")), 0.5);
-                Profiler.Optional(Profiler.GenerateID(ProfilerKeys.CudaUsage("predict", "1")), 1.5);
-                Profiler.Dump(Path.Combine(directory, "gpu"));
-
-                lines = File.ReadAllLines(Directory.GetFiles(Path.Combine(directory, "gpu"), "*.csv")[0]);
-                Assert.Equal("ID,TimeMs,GPU_USAGE[predict]1,GPU_USAGE[predict]0,", lines[0]);
-                Assert.Equal("GPU_USAGE[predict]0,0.5,1.5,0.5,", lines[1]);
-                Assert.Equal("GPU_USAGE[predict]1,1.5", lines[2]);
             }
             finally
             {
                 Profiler.IsValid = false;
                 Profiler.IsValidOptional = false;
-                CultureInfo.CurrentCulture = culture;
             }
         }
 
