@@ -321,9 +321,7 @@ namespace Belsarel.VI.Core.Licensing
         /// </summary>
         public static async Task<HttpResponseMessage> OnlineActivate(License localrequest, string savePath = null)
         {
-            var data = string.Empty;
-
-            data = Serialization.JsonSerializer.ToJsonString(localrequest) as string;
+            var data = Serialization.JsonSerializer.ToJsonString(localrequest);
 
             using (var content = new StringContent(data, Encoding.UTF8, "application/json"))
             {
@@ -335,9 +333,9 @@ namespace Belsarel.VI.Core.Licensing
                     {
                         var resultString = await result.Content.ReadAsStringAsync().ConfigureAwait(true);
 
-                        var result2 = Serialization.JsonSerializer.FromJsonString<License>(resultString);
+                        var license = Serialization.JsonSerializer.FromJsonString<License>(resultString);
 
-                        SetFile(result2, savePath);
+                        SetFile(license, savePath);
                     }
 
                     return result;
@@ -350,11 +348,9 @@ namespace Belsarel.VI.Core.Licensing
         /// </summary>
         public static async Task<HttpResponseMessage> OnlineDeactivate(License localrequest)
         {
-            var data = string.Empty;
-
             localrequest.Code = Code;
             localrequest.Online = Onlines.Online;
-            data = Serialization.JsonSerializer.ToJsonString(localrequest) as string;
+            var data = Serialization.JsonSerializer.ToJsonString(localrequest);
 
             using (var content = new StringContent(data, Encoding.UTF8, "application/json"))
             {
@@ -369,9 +365,7 @@ namespace Belsarel.VI.Core.Licensing
 
         public static async Task<HttpResponseMessage> RequestCreate(License localrequest)
         {
-            var data = string.Empty;
-
-            data = Serialization.JsonSerializer.ToJsonString(localrequest) as string;
+            var data = Serialization.JsonSerializer.ToJsonString(localrequest);
 
             using (var content = new StringContent(data, Encoding.UTF8, "application/json"))
             {
@@ -383,9 +377,9 @@ namespace Belsarel.VI.Core.Licensing
                     {
                         var resultString = await result.Content.ReadAsStringAsync().ConfigureAwait(true);
 
-                        var result2 = Serialization.JsonSerializer.FromJsonString<License>(resultString);
+                        var license = Serialization.JsonSerializer.FromJsonString<License>(resultString);
 
-                        SetFile(result2);
+                        SetFile(license);
                     }
 
                     return result;
@@ -440,15 +434,13 @@ namespace Belsarel.VI.Core.Licensing
         /// <param name="localRequest"></param>
         public static async Task<HttpResponseMessage> Reload(License localRequest)
         {
-            var data = string.Empty;
-
             localRequest.Code = currentLicense.Code;
             localRequest.SKU = currentLicense.SKU;
             localRequest.Online = Onlines.Online;
             localRequest.LastLaunched = DateTime.UtcNow;
             localRequest.TrialApplied = currentLicense.TrialApplied;
             localRequest.ProcessID = Process.GetCurrentProcess().Id;
-            data = Serialization.JsonSerializer.ToJsonString(localRequest) as string;
+            var data = Serialization.JsonSerializer.ToJsonString(localRequest);
 
             using (var content = new StringContent(data, Encoding.UTF8, "application/json"))
             {
@@ -462,9 +454,9 @@ namespace Belsarel.VI.Core.Licensing
                     {
                         var resultString = await result.Content.ReadAsStringAsync().ConfigureAwait(true);
 
-                        var result2 = Serialization.JsonSerializer.FromJsonString<License>(resultString);
+                        var license = Serialization.JsonSerializer.FromJsonString<License>(resultString);
 
-                        SetFile(result2);
+                        SetFile(license);
                     }
 
                     return result;
@@ -474,12 +466,10 @@ namespace Belsarel.VI.Core.Licensing
 
         public static async Task<HttpResponseMessage> RemoteReload(License localRequest, int procId, string savePath)
         {
-            var data = string.Empty;
-
             localRequest.Online = Onlines.Online;
             localRequest.LastLaunched = DateTime.UtcNow;
             localRequest.ProcessID = procId;
-            data = Serialization.JsonSerializer.ToJsonString(localRequest) as string;
+            var data = Serialization.JsonSerializer.ToJsonString(localRequest);
 
             using (var content = new StringContent(data, Encoding.UTF8, "application/json"))
             {
@@ -493,9 +483,9 @@ namespace Belsarel.VI.Core.Licensing
                     {
                         var resultString = await result.Content.ReadAsStringAsync().ConfigureAwait(true);
 
-                        var result2 = Serialization.JsonSerializer.FromJsonString<License>(resultString);
+                        var license = Serialization.JsonSerializer.FromJsonString<License>(resultString);
 
-                        SetFile(result2, savePath);
+                        SetFile(license, savePath);
                     }
 
                     return result;
@@ -505,13 +495,11 @@ namespace Belsarel.VI.Core.Licensing
 
         public static async Task<HttpResponseMessage> Unload(License localRequest)
         {
-            var data = string.Empty;
-
             localRequest.Code = currentLicense.Code;
             localRequest.SKU = currentLicense.SKU;
             localRequest.Online = Onlines.Online;
             localRequest.ProcessID = Process.GetCurrentProcess().Id;
-            data = Serialization.JsonSerializer.ToJsonString(localRequest) as string;
+            var data = Serialization.JsonSerializer.ToJsonString(localRequest);
 
             using (var content = new StringContent(data, Encoding.UTF8, "application/json"))
             {
@@ -528,10 +516,8 @@ namespace Belsarel.VI.Core.Licensing
 
         public static async Task<HttpResponseMessage> RemoteUnload(License localRequest, int procId)
         {
-            var data = string.Empty;
-
             localRequest.ProcessID = procId;
-            data = Serialization.JsonSerializer.ToJsonString(localRequest) as string;
+            var data = Serialization.JsonSerializer.ToJsonString(localRequest);
 
             using (var content = new StringContent(data, Encoding.UTF8, "application/json"))
             {
