@@ -172,21 +172,21 @@ internal sealed class InflateStreams
 
         public bool SkipBytes(int count)
         {
-            byte[] array = new byte[1024];
-            int num;
-            while (count > 0 && (num = this.Read(array, 0, Math.Min(1024, count))) > 0)
+            byte[] buffer = new byte[1024];
+            int read;
+            while (count > 0 && (read = this.Read(buffer, 0, Math.Min(buffer.Length, count))) > 0)
             {
-                count -= num;
+                count -= read;
             }
             return count <= 0;
         }
 
         public void DiscardAll()
         {
-            byte[] array = new byte[1024];
+            byte[] buffer = new byte[1024];
             do
             {
-            } while (this.Read(array, 0, 1024) > 0);
+            } while (this.Read(buffer, 0, buffer.Length) > 0);
         }
 
         private static int DecodeSymbol(InflateStreams.BitReader reader, HuffmanNode node)
@@ -232,7 +232,7 @@ internal sealed class InflateStreams
             int distanceCount = reader.ReadBits(5) + 1;
             int codeLengthCount = reader.ReadBits(4) + 4;
             int[] order = DeflateTables.CodeLengthOrder;
-            int[] codeLengths = new int[19];
+            int[] codeLengths = new int[order.Length];
             for (int i = 0; i < codeLengthCount; i++)
             {
                 codeLengths[order[i]] = reader.ReadBits(3);
@@ -314,7 +314,7 @@ internal sealed class InflateStreams
 
         internal int ReadBits(int count)
         {
-            this.TotalBitsRead += (long)count;
+            this.TotalBitsRead += count;
             for (int needed = count - (this.bitCount - this.bitPosition); needed > 0; needed -= 8)
             {
                 this.buffer |= checked((uint)this.stream.ReadByte()) << this.bitCount;
@@ -341,7 +341,7 @@ internal sealed class InflateStreams
         {
             if (this.bitCount != this.bitPosition)
             {
-                this.TotalBitsRead += (long)(this.bitCount - this.bitPosition);
+                this.TotalBitsRead += this.bitCount - this.bitPosition;
             }
             this.bitCount = (this.bitPosition = 0);
             this.buffer = 0u;
@@ -350,7 +350,7 @@ internal sealed class InflateStreams
         internal void ReadBytes(byte[] buffer, int offset, int count)
         {
             int read = this.stream.Read(buffer, offset, count);
-            this.TotalBitsRead += (long)(read << 3);
+            this.TotalBitsRead += read << 3;
         }
     }
 
@@ -379,7 +379,7 @@ internal sealed class InflateStreams
 
         internal void WriteBytes(byte[] data, int offset, int count)
         {
-            this.TotalWritten += (long)count;
+            this.TotalWritten += count;
             if (count >= this.windowSize)
             {
                 Array.Copy(data, offset + count - this.windowSize, this.buffer, 0, this.windowSize);

@@ -4,12 +4,12 @@ using System.Security.Cryptography;
 /// <summary>Decrypts and optionally decompresses a protected payload stream.</summary>
 internal partial class StreamDecryptor
 {
-    public static MemoryStream DecryptPayload(Stream p)
+    public static MemoryStream DecryptPayload(Stream input)
     {
-        var binaryReader = new BinaryReader(p);
+        var binaryReader = new BinaryReader(input);
 
         var aes = Aes.Create();
-        var xor = binaryReader.ReadBoolean(); // Encrypted payload
+        var encrypted = binaryReader.ReadBoolean(); // Encrypted payload
         var compress = binaryReader.ReadBoolean(); // Compressed payload
         var xorLength = binaryReader.ReadUInt16(); // Length of below xor'd block
         var xorContent = new byte[xorLength];
@@ -39,9 +39,9 @@ internal partial class StreamDecryptor
 
         var output = new MemoryStream();
 
-        if (xor)
+        if (encrypted)
         {
-            using (var cryptoStream = new CryptoStream(p, aes.CreateDecryptor(), CryptoStreamMode.Read))
+            using (var cryptoStream = new CryptoStream(input, aes.CreateDecryptor(), CryptoStreamMode.Read))
             {
                 Copy(cryptoStream, output);
             }
@@ -57,8 +57,8 @@ internal partial class StreamDecryptor
         else
         {
             if (compress)
-                InflateStreams.CopyTo(p, output);
-            else Copy(p, output);
+                InflateStreams.CopyTo(input, output);
+            else Copy(input, output);
         }
 
         output.Position = 0;
