@@ -32,17 +32,17 @@ namespace Belsarel.VI.Core.Diagnosis.Vram
             {
                 dValue += c.NextValue();
             }
-            float edValue = 0;
+            float sValue = 0;
             foreach (var c in shared)
             {
-                edValue += c.NextValue();
+                sValue += c.NextValue();
             }
             float tValue = 0;
             foreach (var c in total)
             {
                 tValue += c.NextValue();
             }
-            return new VramUsage { DedicatedBytes = dValue, SharedBytes = edValue, TotalBytes = tValue };
+            return new VramUsage { DedicatedBytes = dValue, SharedBytes = sValue, TotalBytes = tValue };
         }
 
         public void Dispose()

@@ -24,7 +24,7 @@ namespace Belsarel.VI.Core.Diagnosis.Vram
                 var processInfo = new ProcessStartInfo
                 {
                     FileName = NvidiaSmi,
-                    Arguments = $"--query-gpu=index,name,driver_version,memory.total,gpu_uuid --format=csv,noheader,nounits",
+                    Arguments = "--query-gpu=index,name,driver_version,memory.total,gpu_uuid --format=csv,noheader,nounits",
                     RedirectStandardOutput = true,
                     UseShellExecute = false,
                     CreateNoWindow = true
