@@ -46,7 +46,7 @@ namespace Belsarel.VI.App.Common.CliComponents.Utils
             while (string.IsNullOrEmpty(result))
             {
                 string dirInput = Console.ReadLine() ?? throw new EndOfStreamException();
-                dirInput = dirInput?.Replace("\"", "");
+                dirInput = dirInput.Replace("\"", "");
 
                 if (string.IsNullOrEmpty(dirInput))
                 {
@@ -91,16 +91,16 @@ namespace Belsarel.VI.App.Common.CliComponents.Utils
 
             while (string.IsNullOrEmpty(result))
             {
-                string dirInput = Console.ReadLine() ?? throw new EndOfStreamException();
-                dirInput = dirInput?.Replace("\"", "");
+                string fileInput = Console.ReadLine() ?? throw new EndOfStreamException();
+                fileInput = fileInput.Replace("\"", "");
 
-                if (string.IsNullOrEmpty(dirInput))
+                if (string.IsNullOrEmpty(fileInput))
                 {
                     CliUtils.ClearLine();
                     continue;
                 }
 
-                if (File.Exists(dirInput) && string.Equals(Path.GetExtension(dirInput), ext, StringComparison.OrdinalIgnoreCase)) result = dirInput;
+                if (File.Exists(fileInput) && string.Equals(Path.GetExtension(fileInput), ext, StringComparison.OrdinalIgnoreCase)) result = fileInput;
                 else CliUtils.ClearLine();
             }
 
