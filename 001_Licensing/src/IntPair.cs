@@ -1,5 +1,7 @@
-partial struct IntPair {
-	public int FirstValue;
+/// <summary>A pair of integer values.</summary>
+internal partial struct IntPair
+{
+    public int First;
 
-	public int SecondValue;
+    public int Second;
 }

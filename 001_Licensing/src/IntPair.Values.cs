@@ -1,0 +1,5 @@
+partial struct IntPair {
+	public int FirstValue;
+
+	public int SecondValue;
+}
